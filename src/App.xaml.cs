@@ -10,7 +10,6 @@ using Dalnetix.WinClientInstaller.Services;
 using Microsoft.Win32;
 using System.IO;
 using System.Threading.Tasks;
-using SolutionVersion = Dalnetix.WinClientInstaller.Models.Version;
 using System.Security.Principal;
 using System.Windows.Forms; // for message boxes
 using SevenZip;
@@ -71,7 +70,7 @@ namespace Dalnetix.WinClientInstaller
             AppConfiguration.InitLogging();
 
             Locator.CurrentMutable.RegisterConstant(new BooleanToVisibilityTypeConverter(), typeof(IBindingTypeConverter));
-            Locator.CurrentMutable.RegisterConstant(new Models.Settings());
+            Locator.CurrentMutable.RegisterConstant(new Settings());
             Locator.CurrentMutable.RegisterViewsForViewModels(typeof(App).Assembly);
             // Set before any archive work. The DLL is expected in a 7zip folder beside the
             // executable.
@@ -106,7 +105,7 @@ namespace Dalnetix.WinClientInstaller
             });
         }
 
-        private async Task GetAppPath(InteractionContext<Client, string> context)
+        private async Task GetAppPath(IInteractionContext<Client, string> context)
         {
             // Declining this notice or the file dialog returns null and leaves the database
             // unchanged.

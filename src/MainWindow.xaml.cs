@@ -1,3 +1,4 @@
+using D3S.Configuration;
 using Dalnetix.WinClientInstaller.Models;
 using Dalnetix.WinClientInstaller.Resources;
 using ReactiveUI;
@@ -23,7 +24,8 @@ namespace Dalnetix.WinClientInstaller
             // window loads.
             ViewModel = new MainViewModel();
             // Version comes from the running assembly, so it always matches the installed build.
-            Version.Text = string.Format(Texts.VersionInfo, typeof(MainWindow).Assembly.GetName().Version.ToString());
+            Version.Text = string.Format(Texts.VersionInfo, typeof(MainWindow).Assembly.GetName().Version.ToString(),
+                AppConfiguration.Company, AppConfiguration.Country, Environment.Version, Environment.OSVersion);
             this.WhenActivated(disposables =>
             {
                 this.OneWayBind(ViewModel, x => x.Router, x => x.RoutedViewHost.Router)

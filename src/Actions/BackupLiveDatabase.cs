@@ -11,6 +11,7 @@ using Dalnetix.WinClientInstaller.Services;
 using Microsoft.SqlServer.Management.Smo;
 using Splat;
 using WinClient.Core;
+using Settings = Dalnetix.WinClientInstaller.Services.Settings;
 
 namespace Dalnetix.WinClientInstaller.Actions;
 
@@ -86,7 +87,7 @@ internal class BackupLiveDatabase(InstallationModel model, string envCode)
             catch (IOException ex)
             {
                 var path = ex.Data.Contains(PathExcKey) ? ex.Data[PathExcKey] : string.Empty;
-                MessageBox.Show(string.Format(Texts.ErrFileShareAccess, path),
+                MessageBox.Show(string.Format(Texts.ErrFileShareAccess, path, Environment.NewLine),
                     Texts.AppName, MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
@@ -148,7 +149,7 @@ internal class BackupLiveDatabase(InstallationModel model, string envCode)
             {
                 OpenDir(FileShare);
                 ex.Data.Add(PathExcKey, FileShare);
-                if (await MainViewModel.Retry.Handle(string.Format(Texts.ErrFileShareAccess, FileShare)))
+                if (await MainViewModel.Retry.Handle(string.Format(Texts.ErrFileShareAccess, FileShare, Environment.NewLine)))
                     continue;
 
                 return null;

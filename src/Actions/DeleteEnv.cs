@@ -13,6 +13,10 @@ namespace Dalnetix.WinClientInstaller.Actions
     {
         private bool gb;
 
+        public DeleteEnv(InstallationModel model, bool gb) : base(model, Texts.DeleteEnv, 1)
+        {
+            this.gb = gb;
+        }
 
         public override async Task<bool> Do()
         {
@@ -21,7 +25,7 @@ namespace Dalnetix.WinClientInstaller.Actions
                 // When gb is set, the confirmation and password prompts are skipped.
                 if (!gb)
                 {
-                    if (MessageBox.Show(Texts.ConfirmDelete, Texts.AppName, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return false;
+                    if (MessageBox.Show(string.Format(Texts.ConfirmDelete, Model.DbName), Texts.AppName, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return false;
 
                     string? pwd = await SqlService.GetSysInfo(Model.DbName, "INSTALLER_PWD");
                     if (!string.IsNullOrEmpty(pwd))

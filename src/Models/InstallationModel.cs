@@ -1,7 +1,5 @@
 using DynamicData;
 using DynamicData.Kernel;
-using SharedModels;
-using SharedModels.Extensions;
 
 namespace Dalnetix.WinClientInstaller.Models;
 

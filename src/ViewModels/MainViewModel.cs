@@ -3,12 +3,10 @@ using System.Reactive;
 using System.Reactive.Linq;
 using DynamicData.Kernel;
 using Dalnetix.WinClientInstaller.Resources;
-using Dalnetix.WinClientInstaller.Views;
 using ReactiveUI;
-using SharedModels;
 using Splat;
 
-namespace Dalnetix.WinClientInstaller.ViewModels;
+namespace Dalnetix.WinClientInstaller.Models;
 
 /// <summary>
 /// Root screen that owns the router and decides whether the window may close.

@@ -3,7 +3,7 @@ using System.Reactive;
 using ReactiveUI;
 using Splat;
 
-namespace Dalnetix.WinClientInstaller.ViewModels;
+namespace Dalnetix.WinClientInstaller.Models;
 
 public class NoEnvsViewModel : BaseViewModel
 {
