@@ -69,7 +69,7 @@ public class ProgressViewModel : BaseViewModel
 
     public static ProgressViewModel Download(string code, bool training)
     {
-        InstallationModel model = new(null);
+        InstallationModel model = new();
         List<BaseAction> actions = new()
         {
             new DownloadDatabase(model, code),
@@ -90,7 +90,7 @@ public class ProgressViewModel : BaseViewModel
 
     public static ProgressViewModel Local(string filename, bool training)
     {
-        InstallationModel model = new(null) { DbArchiveFilename = filename };
+        InstallationModel model = new() { DbArchiveFilename = filename };
         List<BaseAction> actions = new()
         {
             new ExtractDatabase(model, false),
@@ -114,7 +114,7 @@ public class ProgressViewModel : BaseViewModel
     /// </summary>
     private static IEnumerable<BaseAction> AppendTraining(InstallationModel liveModel)
     {
-        InstallationModel model = new(null);
+        InstallationModel model = new();
         yield return new InitTrainingPrep(model, liveModel);
         yield return new RestoreTrainingDb(model);
         // The lambda defers the read until this action executes, not when the list is built.
@@ -145,7 +145,7 @@ public class ProgressViewModel : BaseViewModel
 
     public static ProgressViewModel RefreshFromLive(string code)
     {
-        InstallationModel model = new(null);
+        InstallationModel model = new();
         List<BaseAction> actions = new()
         {
             new BackupLiveDatabase(model, code),
@@ -195,6 +195,27 @@ public class ProgressViewModel : BaseViewModel
             new PrepareWebView(model),
             new CreateShortcuts(model, training)
         };
+        return new ProgressViewModel(actions, model);
+    }
+
+    /// <summary>
+    /// Installs the app of every client again, from the newest .7z in localPath when one is there.
+    /// </summary>
+    public static ProgressViewModel UpdateApps(string? localPath)
+    {
+        InstallationModel model = new();
+        List<BaseAction> actions = new();
+        foreach (var client in Client.Available.Items)
+        {
+            InstallationModel clientModel = new(client)
+            {
+                TempPath = Path.GetTempPath(),
+                DbArchiveFilename = localPath == null ? null : Path.Combine(localPath, client.DbName)
+            };
+            actions.Add(new DownloadApp(clientModel, !client.IsTraining));
+            actions.Add(new RestoreApp(clientModel));
+            actions.Add(new PrepareWebView(clientModel));
+        }
         return new ProgressViewModel(actions, model);
     }
 

@@ -127,6 +127,11 @@ public class Settings : ReactiveObject
         }
     }
 
+    /// <summary>
+    /// The DNS record listing from which the VPN hosts and their services come.
+    /// </summary>
+    public string VpnRecordsUrl => GetValue("https://dns.provider.example/records");
+
     public string BackupSmbPwd
     {
         // Unlike DbUserPwd, a value that fails to decode is not migrated and the exception
