@@ -26,6 +26,7 @@ namespace SevenZip
         public void ExtractArchive(string directory)
         {
             using var archive = ArchiveFactory.OpenArchive(archiveFullName);
+            System.IO.Directory.CreateDirectory(directory);
             var entries = archive.Entries.Where(e => !e.IsDirectory).ToList();
             long total = Math.Max(1, entries.Sum(e => e.Size));
             long done = 0;
