@@ -29,4 +29,21 @@ public class ActionTests
         await RestoreApp.UpdateConfig(dir, "New_TRAINING");
         Assert.Equal("<add key=\"db-server\" value=\"x\"/><add key=\"db-database\" value=\"New_TRAINING\"/>", File.ReadAllText(config));
     }
+
+    [Fact]
+    public async Task DownloadApp_takes_the_newest_app_archive_beside_the_database_archive()
+    {
+        var dir = TestSetup.TempDir();
+        foreach (var name in new[] { "WinClient_2.0.7z", "WinClient_1.9.7z", "Other_3.0.7z", "Other_1.0.7z" })
+            File.WriteAllText(Path.Combine(dir, name), "");
+        var model = new InstallationModel { DbArchiveFilename = Path.Combine(dir, "db.zip"), TempPath = "t" };
+        Assert.True(await new DownloadApp(model).Do());
+        Assert.Equal(Path.Combine(dir, "WinClient_2.0.7z"), model.AppFile);
+
+        File.Delete(Path.Combine(dir, "WinClient_2.0.7z"));
+        File.Delete(Path.Combine(dir, "WinClient_1.9.7z"));
+        model.AppFile = null;
+        Assert.True(await new DownloadApp(model).Do());
+        Assert.Equal(Path.Combine(dir, "Other_3.0.7z"), model.AppFile);
+    }
 }

@@ -23,7 +23,7 @@ namespace Dalnetix.WinClientInstaller.Actions
             // Local search only when the DB archive is outside the temp folder, e.g. on install
             // media.
             if (dir != null && !Model.TempPath.Equals(dir))
-                Model.AppFile = Directory.EnumerateFiles(dir, "WinClient*.7z").MinBy(Path.GetFileNameWithoutExtension) ?? Directory.EnumerateFiles(dir, "*.7z").MinBy(Path.GetFileNameWithoutExtension);
+                Model.AppFile = Directory.EnumerateFiles(dir, "WinClient*.7z").MaxBy(Path.GetFileNameWithoutExtension) ?? Directory.EnumerateFiles(dir, "*.7z").MaxBy(Path.GetFileNameWithoutExtension);
 
             if (Model.AppFile == null)
             {
