@@ -186,7 +186,7 @@ public class ProgressViewModel : BaseViewModel
         InstallationModel model = new(dbName);
         // Training is inferred from the bundle id suffix here because there is no Client object to
         // ask.
-        bool training = model.BundleId.EndsWith("-test");
+        bool training = model.BundleId?.EndsWith("-test") == true;
         List<BaseAction> actions = new()
         {
             new LoadSingleClient(model),
