@@ -1,11 +1,18 @@
 // Stand-in for the WPF parts of ReactiveUI (ReactiveUI.WPF, ReactiveUI.Events.WPF), which no registry here serves.
+// Like the real package, it registers as it loads the WPF dispatcher as RxApp.MainThreadScheduler and
+// the change notification of DependencyProperties (see PlatformRegistration).
 using System.ComponentModel;
+using Expression = System.Linq.Expressions.Expression;
 using System.Reactive;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using ReactiveUI;
+using Splat;
 
 [assembly: XmlnsDefinition("http://reactiveui.net", "ReactiveUI")]
 
@@ -28,6 +35,59 @@ namespace ReactiveUI
         public static DependencyProperty Register<TView, TViewModel>() =>
             DependencyProperty.Register("ViewModel", typeof(TViewModel), typeof(TView),
                 new PropertyMetadata(null, (d, _) => ((IRaiseViewModelChanged)d).OnViewModelChanged()));
+    }
+
+    /// <summary>
+    /// Done as the assembly loads, since the core's platform registration looks for the real package
+    /// by name. Left out in a unit test runner, where the core keeps its own scheduler.
+    /// </summary>
+    internal static class PlatformRegistration
+    {
+        [ModuleInitializer]
+        internal static void Register()
+        {
+            if (!ModeDetector.InUnitTestRunner())
+            {
+                RegisterWpf();
+            }
+        }
+
+        // Kept apart so that no WPF type is loaded in a unit test runner.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void RegisterWpf()
+        {
+            Locator.CurrentMutable.Register(() => new DependencyObjectObservableForProperty(),
+                typeof(ICreatesObservableForProperty));
+            RxApp.MainThreadScheduler = new WaitForDispatcherScheduler(() => DispatcherScheduler.Current);
+        }
+    }
+
+    /// <summary>
+    /// Tells of changes of a DependencyProperty (TextBox.Text, CheckBox.IsChecked, ListBox.SelectedItem),
+    /// which the core's POCO observer reads once and never again.
+    /// </summary>
+    public class DependencyObjectObservableForProperty : ICreatesObservableForProperty
+    {
+        // Below INPC's 5, so that the ViewModel property of the views below stays on INPC.
+        public int GetAffinityForObject(Type type, string propertyName, bool beforeChanged = false) =>
+            !beforeChanged && Find(type, propertyName) != null ? 4 : 0;
+
+        public IObservable<IObservedChange<object, object>> GetNotificationForProperty(object sender,
+            Expression expression, string propertyName, bool beforeChanged = false, bool suppressWarnings = false)
+        {
+            var property = Find(sender.GetType(), propertyName);
+            var descriptor = DependencyPropertyDescriptor.FromProperty(property, sender.GetType());
+            return Observable.FromEventPattern<EventHandler, EventArgs>(h => descriptor.AddValueChanged(sender, h),
+                    h => descriptor.RemoveValueChanged(sender, h))
+                .Select(_ => (IObservedChange<object, object>)new ObservedChange<object, object>(sender, expression,
+                    ((DependencyObject)sender).GetValue(property)));
+        }
+
+        private static DependencyProperty Find(Type type, string propertyName) =>
+            typeof(DependencyObject).IsAssignableFrom(type)
+                ? type.GetField(propertyName + "Property",
+                    BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy)?.GetValue(null) as DependencyProperty
+                : null;
     }
 
     internal interface IRaiseViewModelChanged
