@@ -1,6 +1,6 @@
 // Stand-in for the WPF parts of ReactiveUI (ReactiveUI.WPF, ReactiveUI.Events.WPF), which no registry here serves.
-// Like the real package, it registers as it loads the WPF dispatcher as RxApp.MainThreadScheduler and
-// the change notification of DependencyProperties (see PlatformRegistration).
+// Like the real package, as it loads it sets the WPF dispatcher as RxApp.MainThreadScheduler and
+// registers the change notification of DependencyProperties (see PlatformRegistration).
 using System.ComponentModel;
 using Expression = System.Linq.Expressions.Expression;
 using System.Reactive;
