@@ -30,6 +30,7 @@ public class ModelTests
         Assert.Equal("anna", training.Login);
         Assert.Same(training, training.ToTraining());
         Assert.False(training.Refresh.CanExecute.FirstAsync().Wait());
+        Assert.Equal("Acme FR", new Client("Shop", "com.acme.app.fr", "").Name);
     }
 
     [Fact]

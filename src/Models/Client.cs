@@ -76,10 +76,13 @@ namespace Dalnetix.WinClientInstaller.Models
             // but not these parts.
             ParseBundleId(BundleId, out _company, out _country);
 
-            var host = new Uri(adminToolUrl).Host;
-            // The host's first label minus its last character, which OpenWeb appends again as "0"
-            // or "1". For host abc1.welvolor.example this gives "abc".
-            _hash = host.Split('.')[0].Substring(0, host.Split('.')[0].Length - 1);
+            if (!string.IsNullOrEmpty(adminToolUrl))
+            {
+                var host = new Uri(adminToolUrl).Host;
+                // The host's first label minus its last character, which OpenWeb appends again as
+                // "0" or "1". For host abc1.welvolor.example this gives "abc".
+                _hash = host.Split('.')[0].Substring(0, host.Split('.')[0].Length - 1);
+            }
 
             _name = this
                 .WhenAnyValue(x => x.UserName, x => x.BundleId)
