@@ -33,7 +33,7 @@ internal partial class RestoreApp(InstallationModel model) : BaseAction(model, T
         }
         // Every client lives in a folder named after its database, for example C:\Apps plus Shop
         // becomes C:\Apps\Shop.
-        if (!Model.AppPath.EndsWith(Model.DbName))
+        if (Path.GetFileName(Model.AppPath) != Model.DbName)
         {
             Model.AppPath = Path.Combine(Model.AppPath, Model.DbName);
         }
@@ -131,7 +131,7 @@ internal partial class RestoreApp(InstallationModel model) : BaseAction(model, T
             // already.
             if ("1" == encryptFolder && (File.GetAttributes(dir!) & FileAttributes.Encrypted) != FileAttributes.Encrypted)
             {
-                var cipherProcess = new Process
+                using var cipherProcess = new Process
                 {
                     EnableRaisingEvents = false,
                     StartInfo =

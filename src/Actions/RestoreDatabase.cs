@@ -24,7 +24,7 @@ internal class RestoreDatabase(InstallationModel model) : BaseAction(model, Text
             }
         }
         // Databases go next to the client folders, not inside the one for this database.
-        var targetDir = Model.AppPath.EndsWith(Model.DbName) ? Directory.GetParent(Model.AppPath)!.FullName : Model.AppPath;
+        var targetDir = Path.GetFileName(Model.AppPath) == Model.DbName ? Directory.GetParent(Model.AppPath)!.FullName : Model.AppPath;
         await RestoreDb(dbDir, bakFile, targetDir);
         var client = await GetClient();
         if (client is null)
