@@ -14,7 +14,9 @@ namespace UACHelper
         {
             startInfo.UseShellExecute = true;
             startInfo.Verb = "runas";
-            return Process.Start(startInfo);
+            try { return Process.Start(startInfo); }
+            // Declining the prompt cancels the start (error 1223), which leaves no process.
+            catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223) { return null; }
         }
     }
 }

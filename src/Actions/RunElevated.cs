@@ -33,10 +33,11 @@ internal class RunElevated(InstallationModel model, string name, string exe, str
         };
 
         // Starts directly when already elevated; otherwise a UAC prompt is raised, so declining it
-        // can leave no process to wait on.
+        // leaves no process to wait on, which counts as failure.
         var process = UACHelper.UACHelper.IsElevated ? Process.Start(si) : UACHelper.UACHelper.StartElevated(si);
+        if (process == null) return false;
         Progress = 10;
-        await process!.WaitForExitAsync();
+        await process.WaitForExitAsync();
         Progress = 100;
 
         if (process.ExitCode is 0)
