@@ -35,9 +35,9 @@ namespace Dalnetix.WinClientInstaller.Actions
 
             // ensure app points to synchronizer host 0, not host 1
             string? syncUrl = (string?)await SqlService.ExecuteScalarAsync(Model.DbName, "select DATA_0055.value('/settings[1]/synchronizerUrl[1]', 'varchar(250)') from vw_T0055_MODULESETTING where KEY_0055 = 'APPLICATION_SETTING'");
-            // The scalar is null when no APPLICATION_SETTING row or no synchronizerUrl exists, and
-            // Contains would then throw.
-            if (syncUrl.Contains("1.vendor.example"))
+            // The scalar is null when no APPLICATION_SETTING row or no synchronizerUrl exists; the
+            // setting is then left alone.
+            if (syncUrl?.Contains("1.vendor.example") == true)
             {
                 syncUrl = syncUrl.Replace("1.vendor.example", "0.vendor.example");
                 // Single quotes are doubled so the URL stays one T-SQL string literal.

@@ -46,7 +46,7 @@ namespace Dalnetix.WinClientInstaller.Actions
             if (File.Exists(linkFile))
             {
                 // only allow filenames with the same working directory
-                if (await RunPowershell($"$sh = New-Object -ComObject WScript.Shell;$lnk = $sh.CreateShortcut('{Quote(linkFile)}');$lnk.WorkingDirectory") != workingDirectory)
+                if ((await RunPowershell($"$sh = New-Object -ComObject WScript.Shell;$lnk = $sh.CreateShortcut('{Quote(linkFile)}');$lnk.WorkingDirectory")).Trim() != workingDirectory)
                 {
                     // Example: "Inception - jdoe (suffix).lnk"; if that also exists, nothing is
                     // written.
@@ -58,7 +58,7 @@ namespace Dalnetix.WinClientInstaller.Actions
         }
 
         /// <summary>
-        /// Returns stdout including its trailing newline, which the comparison above does not trim.
+        /// Returns stdout including its trailing newline, which the comparison above trims.
         /// </summary>
         private static async Task<string> RunPowershell(string command)
         {
@@ -70,7 +70,7 @@ namespace Dalnetix.WinClientInstaller.Actions
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            Process process = new Process() { StartInfo = startInfo };
+            using Process process = new Process() { StartInfo = startInfo };
             process.Start();
             // Output is read only after exit, so output filling the pipe buffer would block the
             // process.
