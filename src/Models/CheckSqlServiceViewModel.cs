@@ -28,8 +28,9 @@ public class CheckSqlServiceViewModel : BaseViewModel
             .ToProperty(this, x => x.Message);
 
         // The service is queried only on every fifth tick, starting with tick 0 one second in.
-        // Each running result navigates to a new InitViewModel.
+        // The first running result navigates to a new InitViewModel and ends the check.
         src.Where(s => s % Interval == 0 && SqlService.CheckService().GetValueOrDefault())
+            .Take(1)
             .ObserveOnDispatcher()
             .Subscribe(_ => { HostScreen.Router.Navigate.Execute(new InitViewModel(null)); });
     }

@@ -22,10 +22,10 @@ namespace Dalnetix.WinClientInstaller.Models
                 () => HostScreen.Router.Navigate.Execute(new AddViewModel())
             );
 
-            // Throttle emits on a timer thread, so results must return to the dispatcher before
-            // binding to the WPF collection.
+            // Batch merges the changes of each 200 ms and emits on a timer thread, so results must
+            // return to the dispatcher before binding to the WPF collection.
             Client.Available.Connect()
-                .Throttle(TimeSpan.FromMilliseconds(200))
+                .Batch(TimeSpan.FromMilliseconds(200))
                 .SortBy(c => c.Name)
                 .ObserveOnDispatcher()
                 .Bind(out _clients)

@@ -61,7 +61,15 @@ public class SelectUserViewModel : BaseViewModel
 
     private async Task LoadUsers()
     {
-        _allUsers.AddRange(await SqlService.LoadUsers(_client.DbName));
+        try
+        {
+            _allUsers.AddRange(await SqlService.LoadUsers(_client.DbName));
+        }
+        catch (Exception e)
+        {
+            // A failed query is shown; the list stays empty.
+            MessageBox.Show(e.Message, Texts.AppName, MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         IsLoaded = true;
     }
 
