@@ -131,6 +131,8 @@ internal class BackupLiveDatabase(InstallationModel model, string envCode)
             return null;
         }
 
+        // Any other error status fails the step instead of being read as a bundle id.
+        response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsStringAsync();
     }
 

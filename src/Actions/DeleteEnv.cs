@@ -82,7 +82,8 @@ namespace Dalnetix.WinClientInstaller.Actions
             }
             catch (Exception ex)
             {
-                // Any failure ends with false; work already done stays done.
+                // Any failure is shown and ends with false; work already done stays done.
+                MessageBox.Show(ex.Message, Texts.AppName, MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
         }

@@ -36,7 +36,7 @@ namespace Dalnetix.WinClientInstaller.Actions
 
             Progress = 10;
             // extract zip file to temp folder
-            if (!await ExtractService.Extract(Model.DbArchiveFilename, Model.TempPath, progress => Progress = 10 + (int)(0.8 * progress)))
+            if (!await ExtractService.Extract(Model.DbArchiveFilename, Model.TempPath, progress => Progress = 10 + (int)(0.7 * progress)))
                 return false;
             Progress = 80;
 
@@ -51,7 +51,8 @@ namespace Dalnetix.WinClientInstaller.Actions
             Progress = 90;
 
             // read DB info
-            DbInfo? dbInfo = await JsonSerializer.DeserializeAsync<DbInfo>(File.OpenRead(Path.Combine(Model.TempPath, "dbinfo.json")));
+            await using FileStream info = File.OpenRead(Path.Combine(Model.TempPath, "dbinfo.json"));
+            DbInfo? dbInfo = await JsonSerializer.DeserializeAsync<DbInfo>(info);
             Model.CreateShortcutsForAll = dbInfo.CreateShortcutsForAll;
             Settings? settings = Splat.Locator.Current.GetService<Settings>();
             // A configured default install path overrides the path from dbinfo.json.
@@ -71,7 +72,7 @@ namespace Dalnetix.WinClientInstaller.Actions
         private async Task ExtractFromInstallDvd(Action<int> reportProgress)
         {
             byte[] inputBlock = Encoding.UTF8.GetBytes("</ArchiveInfo>");
-            using FileStream fs = new FileStream(Model.DbArchiveFilename, FileMode.Open);
+            using FileStream fs = new FileStream(Model.DbArchiveFilename, FileMode.Open, FileAccess.Read);
             // get archive size
             fs.Seek(919552, SeekOrigin.Begin);
 
