@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using System.Security.Principal;
 using System.Windows.Forms; // for message boxes
 using SevenZip;
-using Formsmb = System.Windows.Forms.MessageBox;
+using FormsMessageBox = System.Windows.Forms.MessageBox;
 
 namespace Dalnetix.WinClientInstaller
 {
@@ -79,12 +79,12 @@ namespace Dalnetix.WinClientInstaller
             MainViewModel.Retry.RegisterHandler(i =>
             {
                 // True only when the user picks Retry.
-                i.SetOutput(Formsmb.Show($"{i.Input} {Texts.Retry}", Texts.AppName, MessageBoxButtons.RetryCancel,
+                i.SetOutput(FormsMessageBox.Show($"{i.Input} {Texts.Retry}", Texts.AppName, MessageBoxButtons.RetryCancel,
                     MessageBoxIcon.Error) == DialogResult.Retry);
             });
             MainViewModel.OkMessage.RegisterHandler(i =>
             {
-                Formsmb.Show(i.Input, Texts.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                FormsMessageBox.Show(i.Input, Texts.AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 i.SetOutput(System.Reactive.Unit.Default);
             });
             MainViewModel.GetDbPassword.RegisterHandler(i =>
@@ -100,7 +100,7 @@ namespace Dalnetix.WinClientInstaller
             MainViewModel.GetAppPath.RegisterHandler(GetAppPath);
             MainViewModel.YesNoQuestion.RegisterHandler(i =>
             {
-                i.SetOutput(Formsmb.Show(i.Input, Texts.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) ==
+                i.SetOutput(FormsMessageBox.Show(i.Input, Texts.AppName, MessageBoxButtons.YesNo, MessageBoxIcon.Question) ==
                             DialogResult.Yes);
             });
         }

@@ -14,10 +14,10 @@ namespace Dalnetix.WinClientInstaller
             set => PasswordBox.Password = value;
         }
 
-        public DbPasswordPrompt(string? messge = null)
+        public DbPasswordPrompt(string? message = null)
         {
             InitializeComponent();
-            TxtPrompt.Text = messge ?? Texts.DbPasswordPrompt;
+            TxtPrompt.Text = message ?? Texts.DbPasswordPrompt;
         }
 
         private void Ok_OnClick(object sender, RoutedEventArgs e)

@@ -207,11 +207,11 @@ internal class BackupLiveDatabase(InstallationModel model, string envCode)
     {
         // Only the server and share name are opened, e.g. \\host\DbBackup\sub becomes
         // \\host\DbBackup.
-        var tmp = path.Split('\\', StringSplitOptions.RemoveEmptyEntries);
-        var networkroot = $"\\\\{tmp[0]}\\{tmp[1]}";
+        var parts = path.Split('\\', StringSplitOptions.RemoveEmptyEntries);
+        var networkRoot = $"\\\\{parts[0]}\\{parts[1]}";
         Process.Start(new ProcessStartInfo
         {
-            UseShellExecute = true, FileName = "explorer.exe", Arguments = networkroot
+            UseShellExecute = true, FileName = "explorer.exe", Arguments = networkRoot
         });
     }
 }

@@ -11,19 +11,19 @@ namespace Dalnetix.WinClientInstaller.Actions
     /// </summary>
     internal class DeleteEnv : BaseAction
     {
-        private bool gb;
+        private bool _training;
 
-        public DeleteEnv(InstallationModel model, bool gb) : base(model, Texts.DeleteEnv, 1)
+        public DeleteEnv(InstallationModel model, bool training) : base(model, Texts.DeleteEnv, 1)
         {
-            this.gb = gb;
+            _training = training;
         }
 
         public override async Task<bool> Do()
         {
             try
             {
-                // When gb is set, the confirmation and password prompts are skipped.
-                if (!gb)
+                // For a training copy, the confirmation and password prompts are skipped.
+                if (!_training)
                 {
                     if (MessageBox.Show(string.Format(Texts.ConfirmDelete, Model.DbName), Texts.AppName, MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return false;
 

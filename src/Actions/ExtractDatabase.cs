@@ -71,7 +71,7 @@ namespace Dalnetix.WinClientInstaller.Actions
         /// </summary>
         private async Task ExtractFromInstallDvd(Action<int> reportProgress)
         {
-            byte[] inputBlock = Encoding.UTF8.GetBytes("</ArchiveInfo>");
+            byte[] closingTag = Encoding.UTF8.GetBytes("</ArchiveInfo>");
             using FileStream fs = new FileStream(Model.DbArchiveFilename, FileMode.Open, FileAccess.Read);
             // get archive size
             fs.Seek(919552, SeekOrigin.Begin);
@@ -85,11 +85,11 @@ namespace Dalnetix.WinClientInstaller.Actions
                     byte b = (byte)fs.ReadByte();
                     // A mismatch resets to zero without rechecking the byte as a new start, enough
                     // for this tag.
-                    if (b == inputBlock[matching]) matching++;
+                    if (b == closingTag[matching]) matching++;
                     else matching = 0;
                     // Every byte read, including the closing tag, goes into the XML buffer.
                     stream.WriteByte(b);
-                    if (matching >= inputBlock.Length) break;
+                    if (matching >= closingTag.Length) break;
                 }
                 stream.Seek(0, SeekOrigin.Begin);
                 archiveInfo = (ArchiveInfo)serializer.Deserialize(stream);
