@@ -25,7 +25,7 @@ namespace Dalnetix.WinClientInstaller.Actions
             // point to installer exe
             string location = Assembly.GetEntryAssembly()!.Location;
             // Entry assembly may be a .dll; the shortcut must target the matching .exe.
-            string linkedFilename = Path.ChangeExtension(Path.Combine(location), ".exe");
+            string linkedFilename = Path.ChangeExtension(location, ".exe");
 
             string? linkedPath = Path.GetDirectoryName(linkedFilename);
             if (Path.GetFileName(linkedPath) == "WinClientInstaller")

@@ -12,8 +12,7 @@ internal class RefreshClient(InstallationModel model) : BaseAction(model, Texts.
     public override async Task<bool> Do()
     {
         var client = await SqlService.RefreshClient(Model.DbName);
-        var isSuccess = client is not null;
         Progress = 100;
-        return isSuccess;
+        return client is not null;
     }
 }

@@ -105,8 +105,7 @@ internal partial class RestoreApp(InstallationModel model) : BaseAction(model, T
         string? dir = null;
         try
         {
-            var exportFolder = await SqlService.GetSysInfo(Model.DbName, "EXPORT_FOLDER");
-            dir = exportFolder;
+            dir = await SqlService.GetSysInfo(Model.DbName, "EXPORT_FOLDER");
             // An empty setting falls back to an Exports folder; a relative one is taken under the
             // app path.
             dir = string.IsNullOrEmpty(dir)
